@@ -180,6 +180,34 @@ namespace Telvonex.BodyWornLive
         }
     }
 
+    public class AudioOptions
+    {
+        private readonly AudioCodec _receiveCodec;
+
+        private AudioOptions(AudioCodec receiveCodec)
+        {
+            _receiveCodec = receiveCodec;
+        }
+
+        public static AudioOptions WithAac()
+        {
+            return new AudioOptions(AudioCodec.Aac);
+        }
+
+        internal Dictionary<string, object>? ToSelfHostedAudioRxMap()
+        {
+            // Unlike video, audio has more than one codec, so the map names the one requested.
+            if (_receiveCodec == AudioCodec.Aac)
+            {
+                return new Dictionary<string, object>
+                {
+                    { "codec", "Aac" },
+                };
+            }
+            return null;
+        }
+    }
+
     enum VideoCodec
     {
         None,
@@ -201,6 +229,16 @@ namespace Telvonex.BodyWornLive
         Video = 0x00,
         Audio = 0x01,
     }
+
+    /// <summary>
+    /// One medium of a frames response.
+    /// </summary>
+    public record Source(MediaKey MediaKey);
+
+    /// <summary>
+    /// One frame of a medium, its data as sent by the server.
+    /// </summary>
+    public record Frame(MediaKey MediaKey, byte[] Data);
 
     public interface IFrames
     {
