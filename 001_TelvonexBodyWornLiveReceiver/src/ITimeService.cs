@@ -4,7 +4,6 @@ namespace Telvonex.BodyWorn.LiveReceiver
 
     // Time is one external concept we can't control easily, but it's also a precondition for all other
     // parts of the system. Introducing this as a separate service makes it cheaper to mock tests.
-    [ExcludeFromCodeCoverage]
     internal interface ITimeService
     {
         /// <summary>

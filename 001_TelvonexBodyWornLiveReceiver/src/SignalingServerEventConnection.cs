@@ -5,12 +5,7 @@ using System.Net.WebSockets;
 using System.Threading;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Telvonex.Acs.ServiceApi.Configuration;
 using Microsoft.Extensions.Configuration;
-using Telvonex.BodyWorn.Signaling.RealtimeMediaTransport.Constants;
-using Telvonex.BodyWorn.Signaling.RealtimeMediaTransport.Models;
-using Telvonex.BodyWorn.Signaling.RealtimeMediaTransport.Models.Messages;
-using Telvonex.BodyWorn.Live.Common;
 
 namespace Telvonex.BodyWorn.LiveReceiver;
 

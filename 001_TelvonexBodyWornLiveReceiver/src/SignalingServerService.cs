@@ -3,8 +3,6 @@ using System.Security.Cryptography.X509Certificates;
 using Telvonex.Acs.ServiceApi.AsyncApi.Channel;
 using Telvonex.Acs.ServiceApi.AsyncApi.Client;
 using Telvonex.Acs.ServiceApi.AsyncApi.Subscription;
-using Telvonex.Acs.ServiceApi.EventLog;
-using Telvonex.Acs.ServiceApi.Ownership;
 using Telvonex.Acs.ServiceApi.Services.BodyWornLiveReceiver;
 using Telvonex.Acs.ServiceApi.Services.BodyWornLiveReceiver.UseSignalingServers.V2;
 using Telvonex.BodyWornLive;

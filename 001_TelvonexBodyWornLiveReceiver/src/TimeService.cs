@@ -1,5 +1,3 @@
-using Telvonex.Core.Time;
-
 namespace Telvonex.BodyWorn.LiveReceiver
 {
     /// <summary>
