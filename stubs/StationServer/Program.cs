@@ -136,7 +136,7 @@ await app.StartAsync();
 Console.WriteLine($"StationServer: signaling proxy on https://localhost:{port}, bus on tls://localhost:{natsPort}, media {mediaFile}");
 
 string? typed;
-while ((typed = Console.ReadLine()) != null)
+while ((typed = await ReadTypedLineAsync()) != null)
 {
     var words = typed.Trim().Split(' ', 2);
     var rest = words.Length == 2 ? words[1].Trim() : "";
@@ -168,6 +168,19 @@ while ((typed = Console.ReadLine()) != null)
 
 await app.StopAsync();
 return 0;
+
+// Null at the end of the input, or once Ctrl+C has begun stopping the server.
+async Task<string?> ReadTypedLineAsync()
+{
+    try
+    {
+        return await Task.Run(Console.ReadLine).WaitAsync(app.Lifetime.ApplicationStopping);
+    }
+    catch (OperationCanceledException)
+    {
+        return null;
+    }
+}
 
 bool HasApiKey(string authorization)
 {
