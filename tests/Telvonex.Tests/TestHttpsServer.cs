@@ -21,12 +21,15 @@ internal sealed class TestHttpsServer : IAsyncDisposable
 
     public int Port { get; }
 
-    public static async Task<TestHttpsServer> StartAsync(Action<WebApplication> map, X509Certificate2? certificate = null)
+    /// <summary>
+    /// Port 0 takes a free port.
+    /// </summary>
+    public static async Task<TestHttpsServer> StartAsync(Action<WebApplication> map, X509Certificate2? certificate = null, int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(options =>
-            options.Listen(IPAddress.Loopback, 0, listen => listen.UseHttps(certificate ?? TestCertificates.Localhost)));
+            options.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate ?? TestCertificates.Localhost)));
         var app = builder.Build();
         map(app);
         await app.StartAsync();
