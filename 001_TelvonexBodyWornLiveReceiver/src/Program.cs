@@ -64,7 +64,8 @@ var app = builder.Build();
 app.MapGet("/mkv", ([FromQuery] string? session, MkvStreamHandler mkvStreamHandler, CancellationToken cancellationToken) =>
     mkvStreamHandler.HandleAsync(session!, cancellationToken));
 
-// Reading the settings here validates them, so a bad setting stops the start with its message.
+// The first read of the settings validates them, so a bad setting stops the start with its
+// message before the host runs.
 app.Services.GetRequiredService<LogConfiguration>().ConfigureLog4Net();
 app.Run();
 
