@@ -62,7 +62,12 @@ public sealed class ReceiverFixture : IAsyncLifetime
                 Url = $"tls://localhost:{NatsPort}",
                 TlsOpts = new NatsTlsOpts { CertFile = certificatePath, KeyFile = keyPath, CaFile = certificatePath },
             });
-            return await bus.ConnectAsync().AsTask().ContinueWith(connecting => connecting.IsCompletedSuccessfully);
+            if (await bus.ConnectAsync().AsTask().ContinueWith(connecting => connecting.IsCompletedSuccessfully))
+            {
+                return true;
+            }
+            await bus.DisposeAsync();
+            return false;
         });
         var events = await bus!.SubscribeCoreAsync<string>("LiveStreamingEventChannel.>");
         // The broker answers a ping only after it has taken the subscription.
