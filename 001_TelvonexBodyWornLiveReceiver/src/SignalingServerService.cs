@@ -54,8 +54,14 @@ internal class SignalingServerService : IHostedService, IMessageHandler<ILiveStr
             await commandSubscription.DisposeAsync();
         }
 
-        // Stop any existing tasks
-        foreach (var connection in signalingServerEventConnections.Values)
+        // Stop any existing tasks, from a copy taken under the lock
+        List<SignalingServerEventConnection> connections;
+        lock (signalingServerEventConnections)
+        {
+            connections = signalingServerEventConnections.Values.ToList();
+        }
+
+        foreach (var connection in connections)
         {
             // Stops connections one after another so each token source is disposed after its task
             // ends.
@@ -145,6 +151,10 @@ internal class SignalingServerService : IHostedService, IMessageHandler<ILiveStr
         catch (OperationCanceledException)
         {
             this.logger.LogDebug("Signaling server event connection for {DeviceId} is canceled.", connection.DeviceId);
+        }
+        catch (Exception ex) when (ex.IsNotFatal())
+        {
+            // A faulted task is stopped too; its loop has already logged the error.
         }
         finally
         {

@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
+using Telvonex.Acs.ServiceApi.Services.BodyWornLiveReceiver.UseSignalingServers.V2;
 using Telvonex.BodyWorn.LiveReceiver;
 using Telvonex.BodyWornLive;
 
@@ -65,6 +66,19 @@ public class ReceiverRulesTests
     }
 
     [Fact]
+    public async Task SignalingServerService_StopsEveryConnectionWhenOneHasFaulted()
+    {
+        var waiting = new QueuedStreamer();
+        var service = new SignalingServerService(NullLogger<SignalingServerService>.Instance, null!, null!,
+            new StreamerProvider(deviceId => deviceId == "sig-1" ? new QueuedStreamer { FailsEvents = true } : waiting), new NoDebugWriter());
+        await service.HandleMessageAsync(new UseSignalingServersCommandV2 { SignalingServers = ["sig-1", "sig-2"] }, CancellationToken.None);
+
+        await service.StopAsync(CancellationToken.None);
+
+        Assert.True(waiting.EventsStopped);
+    }
+
+    [Fact]
     public void AcsEnvironmentValidation_NamesEachBadSetting()
     {
         var environment = new AcsEnvironment
@@ -88,12 +102,27 @@ public class ReceiverRulesTests
         public DateTime UtcNow => now = now.AddSeconds(1);
     }
 
+    private sealed class StreamerProvider(Func<string, ILiveStreamer> create) : ILiveStreamerProvider
+    {
+        public ILiveStreamer CreateLiveStreamer(string deviceId) => create(deviceId);
+    }
+
+    private sealed class NoDebugWriter : ILiveStreamerDebugWriter
+    {
+        public Task WriteToDebugFileAsync(Pipe pipe, string baseFileName, CancellationToken ct) => Task.CompletedTask;
+    }
+
     /// <summary>
-    /// Its first Matroska request fails, its second finds no stream, the others yield one.
+    /// Its first Matroska request fails, its second finds no stream, the others yield one. Its
+    /// events fail at once when FailsEvents is set, else they wait until cancelled.
     /// </summary>
     private sealed class QueuedStreamer : ILiveStreamer
     {
         public int Calls { get; private set; }
+
+        public bool FailsEvents { get; init; }
+
+        public bool EventsStopped { get; private set; }
 
         public async IAsyncEnumerable<Stream> GetMkvStreamAsync(Device device, string session, VideoOptions videoOptions,
             AudioOptions audioOptions, Stream? debugOutput = null, [EnumeratorCancellation] CancellationToken cancellationToken = default)
@@ -109,8 +138,23 @@ public class ReceiverRulesTests
             }
         }
 
-        public IAsyncEnumerable<LiveEvent> GetEventsAsync(Stream? debugOutput = null, CancellationToken cancellationToken = default) =>
-            throw new NotSupportedException();
+        public async IAsyncEnumerable<LiveEvent> GetEventsAsync(Stream? debugOutput = null,
+            [EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            if (FailsEvents)
+            {
+                throw new InvalidOperationException("bus closed");
+            }
+            try
+            {
+                await Task.Delay(Timeout.Infinite, cancellationToken);
+            }
+            finally
+            {
+                EventsStopped = true;
+            }
+            yield break;
+        }
 
         public Task<IFrames> GetFramesAsync(Device device, string session, VideoOptions videoOptions, AudioOptions audioOptions,
             Stream? debugOutput = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
