@@ -12,7 +12,7 @@ fi
 media=$(realpath "$1")
 api_key=${2:-debug-api-key}
 root=$(cd "$(dirname "$0")" && pwd)
-receiver="$root/001_TelvonexBodyWornLiveReceiver"
+receiver="$root/Telvonex.BodyWorn.LiveReceiver"
 certificates="$receiver/Config/Debug/Certificates"
 certificate="$certificates/receiver-certificate.pem"
 private_key="$certificates/receiver-privateKey.pem"

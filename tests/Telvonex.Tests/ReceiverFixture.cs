@@ -33,7 +33,7 @@ public sealed class ReceiverFixture : IAsyncLifetime
     /// The receiver's build output of the same configuration as the tests'.
     /// </summary>
     private static readonly string ReceiverBin =
-        AppContext.BaseDirectory.Replace(Path.Combine("tests", "Telvonex.Tests"), "001_TelvonexBodyWornLiveReceiver");
+        AppContext.BaseDirectory.Replace(Path.Combine("tests", "Telvonex.Tests"), "Telvonex.BodyWorn.LiveReceiver");
 
     public string LogsPath => Path.Combine(folder, "data", "logs");
 
