@@ -18,12 +18,12 @@ internal class LiveStreamerProvider : ILiveStreamerProvider
     /// <summary>
     /// The proxy port is fixed at seven above the configured base, e.g. base 55750 gives 55757.
     /// </summary>
-    private ushort WebProxyPort => (ushort)(acsEnvironment.Value.AcsPortNumberBase + 7);
+    private ushort WebProxyPort => (ushort)(acsEnvironment.Value.AcsPortNumberBase + AcsConstants.WebProxyPortOffset);
     public ILiveStreamer CreateLiveStreamer(string deviceId)
     {
         // Each streamer reads the registry and certificate file anew, so changes apply to
         // streamers created later.
-        var liveStreamer = SelfHosted.Create(
+        return SelfHosted.Create(
             serverHostAndPort: $"localhost:{WebProxyPort}",
             tlsOptions: GetTlsOptions(),
             authentication: GetAuthentication(),
@@ -33,13 +33,11 @@ internal class LiveStreamerProvider : ILiveStreamerProvider
                 {  "Acs-Device-Id", deviceId }
             }
         );
-
-        return liveStreamer;
     }
 
     private static Authentication GetAuthentication()
     {
-        var apiKey = GetRegistryValue<string>(@"HKEY_LOCAL_MACHINE\Software\Telvonex Communications\Telvonex Camera Station Server\Protected", "ExternalApiKey");
+        var apiKey = GetRegistryValue<string>(AcsConstants.ProtectedRegistryPath, AcsConstants.ExternalApiKeyValueName);
 
         // The API key is sent as the password with an empty username.
         return Authentication.WithUsernamePassword(
@@ -50,7 +48,7 @@ internal class LiveStreamerProvider : ILiveStreamerProvider
 
     private static TlsOptions GetTlsOptions()
     {
-        var certPath = GetRegistryValue<string>(@"HKEY_LOCAL_MACHINE\Software\Telvonex Communications\Telvonex Camera Station Server", "ExternalApiPublicCertificatePath");
+        var certPath = GetRegistryValue<string>(AcsConstants.BaseRegistryPath, AcsConstants.ExternalApiPublicCertificatePathValueName);
         // The file's text is passed as the custom CA set; a missing file throws from here.
         var caCerts = File.ReadAllText(certPath);
 

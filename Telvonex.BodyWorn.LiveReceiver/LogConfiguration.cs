@@ -27,7 +27,7 @@ internal class LogConfiguration
         // Ensure log directory exists
         Directory.CreateDirectory(LogDirectoryPath);
 
-        var baseLogFileName = Path.Combine(LogDirectoryPath, "telvonex_bwliverecv");
+        var baseLogFileName = Path.Combine(LogDirectoryPath, AcsConstants.ComponentId);
         // These properties must be set before XmlConfigurator.Configure so the config file can
         // refer to them when it builds its file appenders.
         GlobalContext.Properties["DebugLogFileName"] = $"{baseLogFileName}.debugLog.log";

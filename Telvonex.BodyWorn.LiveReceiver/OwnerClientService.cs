@@ -11,7 +11,7 @@ internal class OwnerClientService : IOwnerClientService, IAsyncDisposable
 
     public OwnerClientService(IClientFactory clientFactory)
     {
-        this.ownerClientLazy = new Lazy<IOwnerClient>(() => clientFactory.CreateOwnerClient("telvonex_bwliverecv", nameof(OwnerClientService)));
+        this.ownerClientLazy = new Lazy<IOwnerClient>(() => clientFactory.CreateOwnerClient(AcsConstants.ComponentId, nameof(OwnerClientService)));
     }
 
     public IOwnerClient OwnerClient => this.ownerClientLazy.Value;

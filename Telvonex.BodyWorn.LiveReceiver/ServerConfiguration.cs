@@ -13,7 +13,7 @@ internal class ServerConfiguration
         this.acsEnvironment = acsEnvironment;
         serverCertificateLazy = new Lazy<X509Certificate2>(GetServerCertificate);
         // Port is the configured base plus 54; base 33000 gives 33054.
-        this.LiveStreamServerPort = (ushort)(acsEnvironment.Value.AcsPortNumberBase + 54);
+        this.LiveStreamServerPort = (ushort)(acsEnvironment.Value.AcsPortNumberBase + AcsConstants.MatroskaLiveStreamServerPortOffset);
     }
 
     public ushort LiveStreamServerPort { get; }

@@ -216,10 +216,8 @@ internal class SignalingServerService : IHostedService, IMessageHandler<ILiveStr
         try
         {
             // Process events until the connection is done
-            IAsyncEnumerable<LiveEvent> getLiveEventsAsync = liveStreamer.GetEventsAsync(debugOutput, ct);
-
             // Each event is handled before the next is read, so events keep their order.
-            await foreach (LiveEvent liveEvent in getLiveEventsAsync.WithCancellation(ct))
+            await foreach (LiveEvent liveEvent in liveStreamer.GetEventsAsync(debugOutput, ct).WithCancellation(ct))
             {
                 await liveEventsService.HandleLiveEventAsync(liveStreamer, liveEvent, ct);
             }
