@@ -166,13 +166,13 @@ internal class SignalingServerService : IHostedService, IMessageHandler<ILiveStr
     private async Task ProcessLiveEventsLoopAsync(ILiveStreamer liveStreamer, string deviceId, CancellationToken ct)
     {
         // Create a pipe for event logging
-        var logWriter = new Pipe();
-        var writeStream = logWriter.Writer.AsStream();
+        var logPipe = new Pipe();
+        var writeStream = logPipe.Writer.AsStream();
 
         try
         {
             // Start writing events to stream
-            var logWriterTask = this.liveStreamerDebugWriter.WriteToDebugFileAsync(logWriter, $"events_{deviceId}", ct);
+            var logWriterTask = this.liveStreamerDebugWriter.WriteToDebugFileAsync(logPipe, $"events_{deviceId}", ct);
 
             try
             {
